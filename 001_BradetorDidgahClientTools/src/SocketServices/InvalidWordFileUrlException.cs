@@ -1,0 +1,8 @@
+using System;
+
+namespace Bradetor.Didgah.ClientTools.SocketServices
+{
+    public class InvalidWordFileUrlException : Exception
+    {
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Drawing;
+using System.IO;
+
+namespace Bradetor.Didgah.ClientTools.TWAINScanner
+{
+    /// <summary>
+    /// Stores the page as a BMP in a temp file named by a new GUID, so instances never share a
+    /// file.
+    /// </summary>
+    public class OnDiskScanData : IScanData
+    {
+        private Guid _tempFileID;
+        private string _tempFilePath
+        {
+            get
+            {
+                string tmpFilePath = Path.Combine(_rootFilePath, this._tempFileID.ToString() + ".bmp");
+                return tmpFilePath;
+            }
+        }
+        private string _rootFilePath = Path.GetTempPath();
+        public OnDiskScanData(Bitmap bmp, string rootFilePath = "")
+        {
+            _tempFileID = Guid.NewGuid();
+            // An empty root keeps the system temp path.
+            this._rootFilePath = (rootFilePath != "") ? rootFilePath : _rootFilePath;
+            bmp.Save(_tempFilePath);
+        }
+
+        public Bitmap RawData
+        {
+            get
+            {
+                // The bitmap is built from a stream that is then closed, so later drawing or
+                // saving of it may fail. Callers must dispose the returned bitmap.
+                var fileStream = new FileStream(_tempFilePath, FileMode.Open);
+
+                Bitmap bmp = new Bitmap(fileStream);
+
+                fileStream.Close();
+                fileStream.Dispose();
+                
+                return bmp;
+            }
+        }
+
+        public void Dispose()
+        {
+            File.Delete(_tempFilePath);
+        }
+
+        public void Update(Bitmap bmp)
+        {
+            // The file is deleted first so Save writes a fresh file at the same path.
+            File.Delete(_tempFilePath);
+            bmp.Save(_tempFilePath);
+        }
+    }
+}
