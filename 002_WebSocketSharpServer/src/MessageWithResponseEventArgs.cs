@@ -19,7 +19,7 @@ namespace WebSocketSharp.Server
         /// Gets the command JToken args.
         /// </summary>
         /// <value> The arguments. Can be a string, JSon array or object." </value>
-        public object CommandArgs {get; set;}
+        public dynamic CommandArgs {get; set;}
 
         /// <summary>
         /// The action is invoked on every SendResponse call, so each call sends one more reply.

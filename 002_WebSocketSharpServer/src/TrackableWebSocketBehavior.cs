@@ -71,7 +71,7 @@ namespace WebSocketSharp.Server
 
         protected override void OnMessage(MessageEventArgs e)
         {
-            if (e.Type == Opcode.Text)
+            if (e.IsText)
             {
                 // The handshake check ignores case, so "WebSocketP.Init" is answered too, and it
                 // comes before splitting, so it never reaches a command handler.

@@ -106,7 +106,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                                 if (CurrentScannerSession.Scans.Count == 0)
                                 {
                                     _ScannerComponent.Dispose();
-                                    CreateScannerComponent();
+                                    _ScannerComponent = CreateScannerComponent();
                                 }                               
                                 var sources = _ScannerComponent.GetSources();
                                 e.SendResponse(new
@@ -326,7 +326,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                                     ConfigFileHelper.SetValueToConfig("Image_Quality", image_Quality);
                                     ConfigFileHelper.SetValueToConfig("LoggingEnabled", loggingEnabled);
                                     _ScannerComponent.Dispose();
-                                    CreateScannerComponent();
+                                    _ScannerComponent = CreateScannerComponent();
 
                                     if (needRestart)
                                     {
@@ -628,7 +628,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                             {
                                 using (var ImageFile = System.Drawing.Image.FromStream(image_ms))
                                 {
-                                    iTextSharp.text.Image currantImage = iTextSharp.text.Image.GetInstance(ImageFile, ImageFormat.Jpeg);
+                                    iTextSharp.text.Image currantImage = iTextSharp.text.Image.GetInstance(image_ms.ToArray());
                                     if (currantImage.Width > pdfDocument.PageSize.Width)
                                         currantImage.ScaleAbsoluteWidth(pdfDocument.PageSize.Width - pdfDocument.RightMargin - pdfDocument.LeftMargin);
                                     if (currantImage.Height > pdfDocument.PageSize.Height)
