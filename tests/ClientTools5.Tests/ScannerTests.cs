@@ -7,7 +7,7 @@ namespace ClientTools5.Tests
     [Collection("server")]
     public class ScannerTests
     {
-        public static void AssertPage(Bitmap page, int width, int height, Color color)
+        internal static void AssertPage(Bitmap page, int width, int height, Color color)
         {
             using (page)
             {

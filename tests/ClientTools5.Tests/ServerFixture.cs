@@ -22,7 +22,8 @@ namespace ClientTools5.Tests
     /// <summary>
     /// Runs the main window's message loop on an STA thread and starts the server through
     /// Program.StartServer, over a stand-in device of three sources: A (a small red page, then a
-    /// blue page whose BMP needs two upload chunks), B (one green page), C (21 pages).
+    /// blue page whose BMP needs two upload chunks), B (one green page), C (21 pages, each too tall to
+    /// share a PDF page).
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
@@ -39,7 +40,7 @@ namespace ClientTools5.Tests
             Page("A/2.png", 450, 400, Color.Blue);
             Page("B/1.png", 20, 20, Color.Lime);
             for (int i = 0; i < 21; i++)
-                Page("C/" + i.ToString("00") + ".png", 10, 10, Color.Gray);
+                Page("C/" + i.ToString("00") + ".png", 10, 500, Color.Gray);
             Environment.SetEnvironmentVariable("TWAIN_SOURCES", Sources);
             Task.Run(() => global::UploadServer.Program.Main(new[] { UploadServer.Split(':')[1], Uploads }));
 

@@ -305,7 +305,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                                 byte[] fileContent = File.ReadAllBytes(filePath);
                                 Upload(fileContent, uploadPath, fileUploadInfo.FileName, CurrentScannerSession.ScanSettings.UseSSL);
                             }
-                            Directory.Delete(GetPathInside(directoryPath, Utils.Decrypt(filesUploadInfo[0].ID).Split('\\')[0]), true);
+                            Directory.Delete(GetPathInside(directoryPath, Utils.Decrypt(filesUploadInfo[0].ID).Split(Path.DirectorySeparatorChar)[0]), true);
                             e.SendResponse(true);
                             break;
                         }

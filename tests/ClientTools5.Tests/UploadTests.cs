@@ -1,0 +1,94 @@
+using Bradetor.Didgah.ClientTools.SocketServices;
+using iTextSharp.text.pdf;
+using Newtonsoft.Json.Linq;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace ClientTools5.Tests
+{
+    [Collection("server")]
+    public class UploadTests
+    {
+        private const string Server = "\"server\":\"" + ServerFixture.UploadServer + "\",\"uploadPath\":\"/upload?x=1\"";
+        private readonly ServerFixture _fixture;
+
+        public UploadTests(ServerFixture fixture)
+        {
+            _fixture = fixture;
+            ServerFixture.Configure(false);
+        }
+
+        private string Uploaded(string fileName) => Path.Combine(_fixture.Uploads, fileName);
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        [InlineData(3)]
+        public void UploadSendsThePageAsAnImage(int type)
+        {
+            using (var client = Client.Scan(0))
+                Assert.True((bool)client.Json("4;upload;{\"index\":1,\"type\":" + type + ",\"filename\":\"page" + type + "\"," + Server + "}")["response"]);
+            using (var page = new Bitmap(Uploaded("page" + type)))
+                Assert.Equal(new Size(450, 400), page.Size);
+        }
+
+        [Fact]
+        public void UploadAsPdfMergesThePartitionsOfAllPages()
+        {
+            using (var client = Client.Scan(2))
+                Assert.True((bool)client.Json("4;uploadAsPDF;{\"filename\":\"all.pdf\"," + Server + "}")["response"]);
+            Assert.Equal(21, new PdfReader(Uploaded("all.pdf")).NumberOfPages);
+        }
+
+        [Fact]
+        public void UploadAsTiffSendsTheTiff()
+        {
+            using (var client = Client.Scan(1))
+                Assert.True((bool)client.Json("4;uploadAsTIFF;{\"filename\":\"all.tiff\"," + Server + "}")["response"]);
+            using (var page = new Bitmap(Uploaded("all.tiff")))
+                Assert.Equal(new Size(20, 20), page.Size);
+        }
+
+        [Fact]
+        public void SavedTempFilesUploadWholeAndTheirFolderIsDeleted()
+        {
+            using (var client = Client.Scan(0))
+            {
+                var infos = (JArray)client.Json("4;saveScanToTempFile;{\"filename\":\"saved\",\"type\":0}")["response"];
+                Assert.Equal(new[] { "saved.bmp", "saved[1].bmp" }, infos.Select(x => (string)x["FileName"]));
+                var paths = infos.Select(x => Path.Combine(Path.GetTempPath(), "clientTools", Utils.Decrypt((string)x["ID"]))).ToArray();
+                var saved = paths.Select(File.ReadAllBytes).ToArray();
+                Assert.True((bool)client.Json("5;uploadTempFile;{\"filesUploadInfo\":" + infos + "," + Server + "}")["response"]);
+                Assert.Equal(saved[0], File.ReadAllBytes(Uploaded("saved.bmp")));
+                Assert.Equal(saved[1], File.ReadAllBytes(Uploaded("saved[1].bmp")));
+                Assert.False(Directory.Exists(Path.GetDirectoryName(paths[0])));
+            }
+        }
+
+        [Fact]
+        public void SaveScanToTempFileTiffAndPdfWriteOneFile()
+        {
+            using (var client = Client.Scan(1))
+            {
+                var tiff = client.Json("4;saveScanToTempFileTiff;{\"filename\":\"one\"}")["response"].Single();
+                using (var page = new Bitmap(Path.Combine(Path.GetTempPath(), "clientTools", Utils.Decrypt((string)tiff["ID"]))))
+                    Assert.Equal(new Size(20, 20), page.Size);
+                var pdf = client.Json("5;saveScanToTempFilePdf;{\"filename\":\"one\"}")["response"].Single();
+                Assert.Equal("one.pdf", (string)pdf["FileName"]);
+                Assert.Equal(1, new PdfReader(Path.Combine(Path.GetTempPath(), "clientTools", Utils.Decrypt((string)pdf["ID"]))).NumberOfPages);
+            }
+        }
+
+        [Fact]
+        public void UploadTempFileRefusesAnIdOutsideTheTempFolder()
+        {
+            using (var client = new Client("/ImageScanner"))
+            {
+                var info = "[{\"ID\":\"" + Utils.Encrypt(Path.Combine("..", "outside.bmp")) + "\",\"FileName\":\"outside.bmp\",\"FileExtension\":\".bmp\"}]";
+                Assert.Equal("InvalidCommandArgumentException", (string)client.Json("1;uploadTempFile;{\"filesUploadInfo\":" + info + "," + Server + "}")["error"]["type"]);
+            }
+        }
+    }
+}
