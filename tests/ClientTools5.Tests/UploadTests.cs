@@ -22,6 +22,8 @@ namespace ClientTools5.Tests
 
         private string Uploaded(string fileName) => Path.Combine(_fixture.Uploads, fileName);
 
+        private static string Saved(JToken info) => Path.Combine(Path.GetTempPath(), "clientTools", Utils.Decrypt((string)info["ID"]));
+
         [Theory]
         [InlineData(0)]
         [InlineData(1)]
@@ -58,7 +60,7 @@ namespace ClientTools5.Tests
             {
                 var infos = (JArray)client.Json("4;saveScanToTempFile;{\"filename\":\"saved\",\"type\":0}")["response"];
                 Assert.Equal(new[] { "saved.bmp", "saved[1].bmp" }, infos.Select(x => (string)x["FileName"]));
-                var paths = infos.Select(x => Path.Combine(Path.GetTempPath(), "clientTools", Utils.Decrypt((string)x["ID"]))).ToArray();
+                var paths = infos.Select(Saved).ToArray();
                 var saved = paths.Select(File.ReadAllBytes).ToArray();
                 Assert.True((bool)client.Json("5;uploadTempFile;{\"filesUploadInfo\":" + infos + "," + Server + "}")["response"]);
                 Assert.Equal(saved[0], File.ReadAllBytes(Uploaded("saved.bmp")));
@@ -73,11 +75,11 @@ namespace ClientTools5.Tests
             using (var client = Client.Scan(1))
             {
                 var tiff = client.Json("4;saveScanToTempFileTiff;{\"filename\":\"one\"}")["response"].Single();
-                using (var page = new Bitmap(Path.Combine(Path.GetTempPath(), "clientTools", Utils.Decrypt((string)tiff["ID"]))))
+                using (var page = new Bitmap(Saved(tiff)))
                     Assert.Equal(new Size(20, 20), page.Size);
                 var pdf = client.Json("5;saveScanToTempFilePdf;{\"filename\":\"one\"}")["response"].Single();
                 Assert.Equal("one.pdf", (string)pdf["FileName"]);
-                Assert.Equal(1, new PdfReader(Path.Combine(Path.GetTempPath(), "clientTools", Utils.Decrypt((string)pdf["ID"]))).NumberOfPages);
+                Assert.Equal(1, new PdfReader(Saved(pdf)).NumberOfPages);
             }
         }
 
