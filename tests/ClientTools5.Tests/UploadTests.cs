@@ -1,9 +1,14 @@
 using Bradetor.Didgah.ClientTools.SocketServices;
 using iTextSharp.text.pdf;
 using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ClientTools5.Tests
@@ -42,6 +47,7 @@ namespace ClientTools5.Tests
             using (var client = Client.Scan(2))
                 Assert.True((bool)client.Json("4;uploadAsPDF;{\"filename\":\"all.pdf\"," + Server + "}")["response"]);
             Assert.Equal(21, new PdfReader(Uploaded("all.pdf")).NumberOfPages);
+            Assert.EndsWith("%%EOF\n", File.ReadAllText(Uploaded("all.pdf")), StringComparison.Ordinal);
         }
 
         [Fact]
@@ -67,6 +73,64 @@ namespace ClientTools5.Tests
                 Assert.Equal(saved[1], File.ReadAllBytes(Uploaded("saved[1].bmp")));
                 Assert.False(Directory.Exists(Path.GetDirectoryName(paths[0])));
             }
+        }
+
+        private static byte[] Encoded(Bitmap page, ImageFormat format)
+        {
+            using (var stream = new MemoryStream())
+            {
+                page.Save(stream, format);
+                return stream.ToArray();
+            }
+        }
+
+        [Fact]
+        public void SavedImagesAreThePageAloneAndJpegKeepsItsQualityWhenTheSettingIsEmpty()
+        {
+            ConfigFileHelper.SetValueToConfig("Image_Quality", "");
+            try
+            {
+                using (var client = Client.Scan(1))
+                {
+                    var bmp = Saved(client.Json("4;saveScanToTempFile;{\"filename\":\"plain\",\"type\":0}")["response"].Single());
+                    var jpeg = Saved(client.Json("5;saveScanToTempFile;{\"filename\":\"plain\",\"type\":1}")["response"].Single());
+                    using (var page = new Bitmap(bmp))
+                    {
+                        Assert.Equal(Encoded(page, ImageFormat.Bmp), File.ReadAllBytes(bmp));
+                        Assert.Equal(Encoded(page, ImageFormat.Jpeg), File.ReadAllBytes(jpeg));
+                    }
+                }
+            }
+            finally
+            {
+                ConfigFileHelper.SetValueToConfig("Image_Quality", "100");
+            }
+        }
+
+        [Fact]
+        public void UploadTempFileSendsEachFileWithOnlyItsOwnTypeAndName()
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:18182/");
+            listener.Start();
+            var fileNames = new List<string>();
+            var answering = Task.Run(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    var context = listener.GetContext();
+                    fileNames.Add(context.Request.QueryString["ImageType"] + " " + context.Request.QueryString["FileName"]);
+                    context.Response.Close();
+                }
+            });
+            using (var client = Client.Scan(0))
+            {
+                var infos = client.Json("4;saveScanToTempFile;{\"filename\":\"own\",\"type\":3}")["response"];
+                Assert.True((bool)client.Json("5;uploadTempFile;{\"filesUploadInfo\":" + infos + ",\"server\":\"127.0.0.1:18182\",\"uploadPath\":\"/upload?x=1\"}")["response"]);
+            }
+            answering.Wait();
+            listener.Stop();
+            Assert.Equal(new[] { "3 own,own.png", "3 own[1],own[1].png" }, fileNames);
         }
 
         [Fact]

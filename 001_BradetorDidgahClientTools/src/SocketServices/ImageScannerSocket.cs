@@ -65,7 +65,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                 {
                     bmp.Save(ms, _DisplayImageEncoder, _DisplayImageEncoderParams);
                     ms.Flush();
-                    data = ms.GetBuffer();
+                    data = ms.ToArray();
                     ms.Close();
                 }
                 return data;
@@ -140,7 +140,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                         bool enableSettingCapabilities = true;
                         bool.TryParse(ConfigFileHelper.GetValueFromConfig("Scanner_InMemoryScan"), out enableInMemoryScan);
                         bool.TryParse(ConfigFileHelper.GetValueFromConfig("Scanner_SetCapabilities"), out enableSettingCapabilities);
-                        int.TryParse(ConfigFileHelper.GetValueFromConfig("Image_Quality"), out imageQuality);
+                        if (!int.TryParse(ConfigFileHelper.GetValueFromConfig("Image_Quality"), out imageQuality)) imageQuality = 100;
                         if (imageQuality > 100) imageQuality = 100;
                         if (imageQuality < 10) imageQuality = 10;
                         CurrentScannerSession.ScanSettings.Duplex = e.CommandArgs.duplex;
@@ -299,11 +299,11 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                             foreach (var fileUploadInfo in filesUploadInfo)
                             {
                                 string imageType = getImageType(fileUploadInfo.FileExtension).ToString();
-                                uploadPath += "&ImageType=" + imageType + "&FileName=" + fileUploadInfo.FileName.Split('.')[0];
+                                string fileUploadPath = uploadPath + "&ImageType=" + imageType + "&FileName=" + fileUploadInfo.FileName.Split('.')[0];
 
                                 string filePath = GetPathInside(directoryPath, Utils.Decrypt(fileUploadInfo.ID));
                                 byte[] fileContent = File.ReadAllBytes(filePath);
-                                Upload(fileContent, uploadPath, fileUploadInfo.FileName, CurrentScannerSession.ScanSettings.UseSSL);
+                                Upload(fileContent, fileUploadPath, fileUploadInfo.FileName, CurrentScannerSession.ScanSettings.UseSSL);
                             }
                             Directory.Delete(GetPathInside(directoryPath, Utils.Decrypt(filesUploadInfo[0].ID).Split(Path.DirectorySeparatorChar)[0]), true);
                             e.SendResponse(true);
@@ -418,7 +418,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
             {
                 var start = i * length;
                 var end = start + length > file.Length ? file.Length : start + length;
-                var lastChunk = (start + length > file.Length) ? true : false;
+                var lastChunk = (start + length >= file.Length) ? true : false;
                 var size = end - start;
                 byte[] buffer = new byte[size];
                 buffer = file.Skip(start).Take(size).ToArray();
@@ -460,9 +460,11 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
             var path = url.Split('?');
             var scheme = useSSL ? "https://" : "http://";
 
-            var client = new WebClient();
-            client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
-            client.UploadData(scheme + url, "POST", file);
+            using (var client = new WebClient())
+            {
+                client.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
+                client.UploadData(scheme + url, "POST", file);
+            }
         }
 
         protected void FireImageChangedEvent()
@@ -563,7 +565,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                         image.Save(ms, imgFormat);
                     }
                     ms.Flush();
-                    data = ms.GetBuffer();
+                    data = ms.ToArray();
                     ms.Close();
                 }
                 return data;
@@ -599,7 +601,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                         count++;
                     }
                     firstImage.Dispose();
-                    data = ms.GetBuffer();
+                    data = ms.ToArray();
                     ms.Flush();
                     ms.Close();
                 }
@@ -642,7 +644,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                         }
                         pdfDocument.Close();
                         ms.Flush();
-                        data = ms.GetBuffer();
+                        data = ms.ToArray();
                         ms.Close();
                     }
                 }

@@ -44,7 +44,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                     }
                 }
                 ms.Flush();
-                return ms.GetBuffer();
+                return ms.ToArray();
             }
         }
 

@@ -27,7 +27,7 @@ namespace Bradetor.Didgah.ClientTools.TWAINScanner
 
         public void Update(Bitmap bmp)
         {
-            // The previously held bitmap is replaced without being disposed.
+            _rawData.Dispose();
             _rawData = (Bitmap)bmp.Clone();
         }
     }

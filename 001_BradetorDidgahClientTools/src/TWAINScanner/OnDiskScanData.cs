@@ -32,15 +32,10 @@ namespace Bradetor.Didgah.ClientTools.TWAINScanner
         {
             get
             {
-                // The bitmap is built from a stream that is then closed, so later drawing or
-                // saving of it may fail. Callers must dispose the returned bitmap.
-                var fileStream = new FileStream(_tempFilePath, FileMode.Open);
+                // The bitmap keeps its own copy of the file in a stream that stays open, as GDI+
+                // needs, and the file is not held. Callers must dispose the returned bitmap.
+                Bitmap bmp = new Bitmap(new MemoryStream(File.ReadAllBytes(_tempFilePath)));
 
-                Bitmap bmp = new Bitmap(fileStream);
-
-                fileStream.Close();
-                fileStream.Dispose();
-                
                 return bmp;
             }
         }

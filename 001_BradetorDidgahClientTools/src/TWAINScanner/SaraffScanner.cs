@@ -75,13 +75,14 @@ namespace Bradetor.Didgah.ClientTools.TWAINScanner
                         {
                             var palette = this._twain.Palette.Get();
                             // One slot per channel per palette entry, e.g. 256 colours give 768
-                            // entries: red at 0..255, green at 256..511, blue at 512..767.
+                            // entries: red at 0..255, green at 256..511, blue at 512..767. TIFF
+                            // colour maps are 16-bit, so each 8-bit value is scaled by 257.
                             TiffMemXfer.Current.ColorMap = new ushort[palette.Colors.Length * 3];
                             for (int i = 0; i < palette.Colors.Length; i++)
                             {
-                                TiffMemXfer.Current.ColorMap[i] = palette.Colors[i].R;
-                                TiffMemXfer.Current.ColorMap[i + palette.Colors.Length] = palette.Colors[i].G;
-                                TiffMemXfer.Current.ColorMap[i + (palette.Colors.Length << 1)] = palette.Colors[i].B;
+                                TiffMemXfer.Current.ColorMap[i] = (ushort)(palette.Colors[i].R * 257);
+                                TiffMemXfer.Current.ColorMap[i + palette.Colors.Length] = (ushort)(palette.Colors[i].G * 257);
+                                TiffMemXfer.Current.ColorMap[i + (palette.Colors.Length << 1)] = (ushort)(palette.Colors[i].B * 257);
                             }
                         }
                     }
@@ -154,8 +155,8 @@ namespace Bradetor.Didgah.ClientTools.TWAINScanner
             };
 
             // Collects images held in memory by the component, closes the source and hands all
-            // pages and logs to the caller. If anything throws first, the callback is never
-            // invoked.
+            // pages and logs to the caller. If anything throws first, the error is logged and the
+            // callback still gets the pages collected so far.
             _twain.AcquireCompleted += (object sender, EventArgs args) =>
             {
                 try
@@ -172,12 +173,14 @@ namespace Bradetor.Didgah.ClientTools.TWAINScanner
                     }
                     // Closing before the callback lets the next Scan reopen the source.
                     _twain.CloseDataSource();
-
-                    _OnScanCompleted(_AllAcquiredImages, _ScanLogs);
                 }
                 catch (Exception ex)
                 {
                     _ScanLogs.Add("AcquireCompleted:" + ex.Message);
+                }
+                finally
+                {
+                    _OnScanCompleted(_AllAcquiredImages, _ScanLogs);
                 }
             };
 
