@@ -56,7 +56,7 @@ namespace Bradetor.Didgah.ClientTools
         {
             bool loggingEnabled;
             bool.TryParse(ConfigFileHelper.GetValueFromConfig("LoggingEnabled"), out loggingEnabled);
-            var logPath = Path.Combine(ConfigFileHelper.GetTempDircectory(), "ClientTools5.log");
+            var logPath = Path.Combine(ConfigFileHelper.GetTempDirectory(), "ClientTools5.log");
             var sync = new object();
             return lines =>
             {

@@ -31,7 +31,7 @@ namespace ClientTools5.Tests
         [Fact]
         public void ConfigFileKeepsSetValuesAndUpdatesEveryElementOfAKey()
         {
-            var path = Path.Combine(ConfigFileHelper.GetTempDircectory(), "ClientTools5.exe.Config");
+            var path = Path.Combine(ConfigFileHelper.GetTempDirectory(), "ClientTools5.exe.Config");
             var saved = File.ReadAllText(path);
             try
             {

@@ -127,7 +127,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                 SetValueToConfig("Scanner_UseSaraff", "false");
         }
 
-        public static string GetTempDircectory()
+        public static string GetTempDirectory()
         {
             return tempDirectory;
         }

@@ -47,7 +47,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
         }
         #endregion
 
-        #region Protetected Methods
+        #region Protected Methods
         protected ImageScannerSession CurrentScannerSession
         {
             get
@@ -316,7 +316,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                             string image_Quality = e.CommandArgs.imageQuality;
                             string loggingEnabled = e.CommandArgs.loggingEnabled;
 
-                            Action buildAction = () =>
+                            Action setAppConfigAction = () =>
                             {
                                 try
                                 {
@@ -361,7 +361,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                                     ThrowException(new Exception("generic scanner error" + ex.Message));
                                 }
                             };
-                            _ParentForm.BeginInvoke(buildAction);
+                            _ParentForm.BeginInvoke(setAppConfigAction);
 
                             e.SendResponse(true);
                             break;
@@ -402,9 +402,9 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
         #region Private Methods
         protected void Upload(byte[] file, string url, string fileName, bool useSSL)
         {
-            using (RegistryKey okey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\\"))
+            using (RegistryKey ndpKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full\\"))
             {
-                var releaseKey = Convert.ToInt32(okey.GetValue("Release"));
+                var releaseKey = Convert.ToInt32(ndpKey.GetValue("Release"));
                 if (releaseKey >= 378389)
                 {
                     ServicePointManager.SecurityProtocol =
@@ -630,12 +630,12 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                             {
                                 using (var ImageFile = System.Drawing.Image.FromStream(image_ms))
                                 {
-                                    iTextSharp.text.Image currantImage = iTextSharp.text.Image.GetInstance(image_ms.ToArray());
-                                    if (currantImage.Width > pdfDocument.PageSize.Width)
-                                        currantImage.ScaleAbsoluteWidth(pdfDocument.PageSize.Width - pdfDocument.RightMargin - pdfDocument.LeftMargin);
-                                    if (currantImage.Height > pdfDocument.PageSize.Height)
-                                        currantImage.ScaleAbsoluteHeight(pdfDocument.PageSize.Height - pdfDocument.TopMargin - pdfDocument.BottomMargin);
-                                    pdfDocument.Add(currantImage);
+                                    iTextSharp.text.Image pdfImage = iTextSharp.text.Image.GetInstance(image_ms.ToArray());
+                                    if (pdfImage.Width > pdfDocument.PageSize.Width)
+                                        pdfImage.ScaleAbsoluteWidth(pdfDocument.PageSize.Width - pdfDocument.RightMargin - pdfDocument.LeftMargin);
+                                    if (pdfImage.Height > pdfDocument.PageSize.Height)
+                                        pdfImage.ScaleAbsoluteHeight(pdfDocument.PageSize.Height - pdfDocument.TopMargin - pdfDocument.BottomMargin);
+                                    pdfDocument.Add(pdfImage);
                                     image.Dispose();
                                 }
 
@@ -662,9 +662,9 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
             {
                 byte[] data = null;
 
-                var splitedScans = Utils.SplitList<ImageScannerScanData>(scans, partitionSize);
+                var splitScans = Utils.SplitList<ImageScannerScanData>(scans, partitionSize);
                 List<byte[]> arrayOfBytes = new List<byte[]>();
-                foreach (var item in splitedScans)
+                foreach (var item in splitScans)
                 {
                     arrayOfBytes.Add(createMultipagePDFFromImageList(item.Select(x => x.Scan.RawData)));
                 }
@@ -766,16 +766,16 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
 
                     var tiffBytes = createMultipageTIFFFrom(CurrentScannerSession.Scans.Select(x => x.Scan.RawData));
                     File.WriteAllBytes(tiffFilePath, tiffBytes);
-                    var file1 = new FileInfo(tiffFilePath);
-                    var fileInfo1 = new FileUploadInfo
+                    var tiffFile = new FileInfo(tiffFilePath);
+                    var tiffFileInfo = new FileUploadInfo
                     {
                         ID = Utils.Encrypt(Path.Combine(randomName, generatedTiffFileName)),
-                        FileName = file1.Name,
-                        FileExtension = file1.Extension,
-                        Size = file1.Length,
+                        FileName = tiffFile.Name,
+                        FileExtension = tiffFile.Extension,
+                        Size = tiffFile.Length,
                         Order = 1,
                     };
-                    result.Add(fileInfo1);
+                    result.Add(tiffFileInfo);
                     return result;
                 case FileType.pdf:
                     var generatedPdfFileName = filename + ".pdf";
@@ -783,16 +783,16 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
 
                     var pdfBytes = createMultipagePDFFromScanDataPartitionally(CurrentScannerSession.Scans, PDF_CREATION_PARTITION_SIZE);
                     File.WriteAllBytes(pdfFilePath, pdfBytes);
-                    var file2 = new FileInfo(pdfFilePath);
-                    var fileInfo2 = new FileUploadInfo
+                    var pdfFile = new FileInfo(pdfFilePath);
+                    var pdfFileInfo = new FileUploadInfo
                     {
                         ID = Utils.Encrypt(Path.Combine(randomName, generatedPdfFileName)),
-                        FileName = file2.Name,
-                        FileExtension = file2.Extension,
-                        Size = file2.Length,
+                        FileName = pdfFile.Name,
+                        FileExtension = pdfFile.Extension,
+                        Size = pdfFile.Length,
                         Order = 1,
                     };
-                    result.Add(fileInfo2);
+                    result.Add(pdfFileInfo);
                     return result;
                 default:
                     return result;

@@ -36,7 +36,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                 case "editDocument":
                     {
                         _OnLogsUpdated(new List<string>() { "editDocument" });
-                        Action myAction = () =>
+                        Action editDocumentAction = () =>
                         {
                             _OnLogsUpdated(new List<string>() { "openWordApplication" });
                             dynamic documentUrl;
@@ -60,7 +60,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                                 proc.StartInfo.FileName = "WINWORD.exe";
                                 proc.StartInfo.Arguments = "\"" + documentUrl.Replace("\"", "") + "\"";
 
-                                IntPtr mwh;
+                                IntPtr mainWindowHandle;
                                 try
                                 {
                                     proc.Start();
@@ -73,13 +73,13 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                                         RegistryKey registryApp = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\winword.exe");
                                         string winwordPath = registryApp.GetValue("").ToString();
 
-                                        System.Diagnostics.Process proc1 = new System.Diagnostics.Process();
-                                        proc1.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Minimized;
-                                        proc1.StartInfo.FileName = winwordPath;
-                                        proc1.StartInfo.Arguments = "\"" + documentUrl.Replace("\"", "") + "\"";
+                                        System.Diagnostics.Process winwordPathProc = new System.Diagnostics.Process();
+                                        winwordPathProc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Minimized;
+                                        winwordPathProc.StartInfo.FileName = winwordPath;
+                                        winwordPathProc.StartInfo.Arguments = "\"" + documentUrl.Replace("\"", "") + "\"";
                                         _OnLogsUpdated(new List<string>() { winwordPath });
-                                        proc1.Start();
-                                        proc = proc1;
+                                        winwordPathProc.Start();
+                                        proc = winwordPathProc;
                                         _OnLogsUpdated(new List<string>() { "start with winwordPath" });
                                     }
                                     catch (Exception ce)
@@ -99,9 +99,9 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                                     proc.Refresh();
                                 }
 
-                                mwh = proc.MainWindowHandle;
-                                ShowWindow(mwh, SHOW_MAXIMIZED);
-                                SetForegroundWindow(mwh);
+                                mainWindowHandle = proc.MainWindowHandle;
+                                ShowWindow(mainWindowHandle, SHOW_MAXIMIZED);
+                                SetForegroundWindow(mainWindowHandle);
                                 e.SendResponse(true);
                             }
                             else
@@ -109,7 +109,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                                 ThrowException(new InvalidWordFileUrlException());
                             }
                         };
-                        myAction();
+                        editDocumentAction();
                         break;
                     }
                 default:

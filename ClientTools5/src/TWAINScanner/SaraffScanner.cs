@@ -101,23 +101,23 @@ namespace Bradetor.Didgah.ClientTools.TWAINScanner
                     {
                         // Bits of real pixel data per row; the driver's BytesPerRow may be larger
                         // because of padding.
-                        long left = e.ImageInfo.BitsPerPixel * e.ImageMemXfer.Columns;
-                        ulong right = e.ImageMemXfer.BytesPerRow;
-                        long nbUtil = left >> 3;
+                        long bitsPerRow = e.ImageInfo.BitsPerPixel * e.ImageMemXfer.Columns;
+                        ulong bytesPerRow = e.ImageMemXfer.BytesPerRow;
+                        long wholeBytes = bitsPerRow >> 3;
                         // Rounds partial bytes up, e.g. 1 bpp by 1001 columns is 125 whole bytes
                         // plus 1, so 126 bytes.
-                        int inter = ((left & 7L) == 0 ? 0 : 1);
+                        int partialByte = ((bitsPerRow & 7L) == 0 ? 0 : 1);
                         // Never copies more than the driver's row stride, so padding bytes are
                         // dropped and no read runs past the row.
-                        long nb = Math.Min((long)right, nbUtil + inter);
+                        long rowLength = Math.Min((long)bytesPerRow, wholeBytes + partialByte);
                         using (var memoryStream = new MemoryStream())
                         {
                             for (int i = 0; i < (long)e.ImageMemXfer.Rows; i++)
                             {
                                 // The stream is rewound but not truncated; every row has the same
-                                // length nb, so each write fully overwrites the previous row.
+                                // length rowLength, so each write fully overwrites the previous row.
                                 memoryStream.Position = 0;
-                                memoryStream.Write(e.ImageMemXfer.ImageData, (int)((long)e.ImageMemXfer.BytesPerRow * i), (int)nb);
+                                memoryStream.Write(e.ImageMemXfer.ImageData, (int)((long)e.ImageMemXfer.BytesPerRow * i), (int)rowLength);
                                 TiffMemXfer.Current.Strips.Add(TiffMemXfer.Current.Writer.WriteData(memoryStream.ToArray()));
                                 TiffMemXfer.Current.StripByteCounts.Add((uint)memoryStream.Length);
                             }

@@ -51,7 +51,7 @@ namespace Bradetor.Didgah.ClientTools.TWAINScanner
                 }
             };
 
-            _twain.ScanningComplete += (object c, ScanningCompleteEventArgs e) =>
+            _twain.ScanningComplete += (object sender, ScanningCompleteEventArgs e) =>
             {
                 // Called once all pages are transferred; the same list and log objects are handed
                 // over.
