@@ -12,13 +12,13 @@ namespace WebSocketSharp.Server
         /// <summary>
         /// Gets the command.
         /// </summary>
-        /// <value> The command." </value>
+        /// <value>The command.</value>
         public string Command {get; set;}
 
         /// <summary>
         /// Gets the command JToken args.
         /// </summary>
-        /// <value> The arguments. Can be a string, JSon array or object." </value>
+        /// <value>The arguments. Can be a string, JSON array or object.</value>
         public dynamic CommandArgs {get; set;}
 
         /// <summary>

@@ -56,13 +56,11 @@ namespace WebSocketSharp.Server
         /// </summary>
         private void _SendResponse(object response, string requestID)
         {
-            string str = Serialize(new
+            Send(Serialize(new
             {
                 response,
                 requestID
-            });
-
-            Send(str);
+            }));
         }
 
         protected virtual void OnMessage(MessageWithResponseEventArgs e)

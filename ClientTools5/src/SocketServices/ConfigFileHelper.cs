@@ -26,11 +26,9 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
             {
                 // Assumes every child of appSettings has a key attribute; an element without one
                 // throws.
-                var atrKeyTmp = item.Attribute("key").Value;
-                if (atrKeyTmp == key)
+                if (item.Attribute("key").Value == key)
                     return true;
             }
-            xDoc = null;
             return false;
         }
 
@@ -40,11 +38,9 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
             var root = xDoc.XPathSelectElement("//appSettings");
             foreach (var item in root.Elements())
             {
-                var atrKeyTmp = item.Attribute("key").Value;
-                if (atrKeyTmp == key)
+                if (item.Attribute("key").Value == key)
                     return item.Attribute("value").Value;
             }
-            xDoc = null;
             // A missing key and an empty value both return an empty string; use ExistsKeyInConfig
             // to tell them apart.
             return string.Empty;
@@ -57,9 +53,8 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
             var keyExists = false;
             foreach (var item in root.Elements())
             {
-                var atrKeyTmp = item.Attribute("key").Value;
                 // Updates every element with this key, not just the first.
-                if (atrKeyTmp == key)
+                if (item.Attribute("key").Value == key)
                 {
                     item.Attribute("value").Value = value;
                     keyExists = true;
@@ -76,7 +71,6 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
             }
 
             xDoc.Save(appConfigPath);
-            xDoc = null;
         }
 
         /// <summary>

@@ -418,10 +418,9 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
             {
                 var start = i * length;
                 var end = start + length > file.Length ? file.Length : start + length;
-                var lastChunk = (start + length >= file.Length) ? true : false;
+                var lastChunk = start + length >= file.Length;
                 var size = end - start;
-                byte[] buffer = new byte[size];
-                buffer = file.Skip(start).Take(size).ToArray();
+                byte[] buffer = file.Skip(start).Take(size).ToArray();
                 string chunkUrl = url + string.Format("&ChunkSize={0}&IsLastChunk={1}&RandomFileName={2}&Part={3}&FileName={4}",
                     length,
                     lastChunk,
@@ -457,7 +456,6 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
         }
         private void ChunkRequest(byte[] file, string url, bool useSSL)
         {
-            var path = url.Split('?');
             var scheme = useSSL ? "https://" : "http://";
 
             using (var client = new WebClient())
@@ -626,7 +624,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                         pdfDocument.Open();
                         foreach (Bitmap image in images)
                         {
-                            using (MemoryStream image_ms = new MemoryStream(createImageFrom(image, 1, imageQuality)))
+                            using (MemoryStream image_ms = new MemoryStream(createImageFrom(image, (int)FileType.jpeg, imageQuality)))
                             {
                                 using (var ImageFile = System.Drawing.Image.FromStream(image_ms))
                                 {

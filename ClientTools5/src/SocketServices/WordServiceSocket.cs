@@ -42,7 +42,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                             dynamic documentUrl;
                             try
                             {
-                                documentUrl = ((dynamic)e.CommandArgs).ToString();
+                                documentUrl = e.CommandArgs.ToString();
 
                             }
                             catch (Exception ce)
@@ -50,7 +50,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                                 _OnLogsUpdated(new List<string>() { "error: " + ce.Message });
                             }
 
-                            documentUrl = ((dynamic)e.CommandArgs).ToString().ToLower();
+                            documentUrl = e.CommandArgs.ToString().ToLower();
 
                             _OnLogsUpdated(new List<string>() { "documentUrl: " + documentUrl });
                             if (documentUrl.StartsWith("http://") || documentUrl.StartsWith("https://"))
@@ -88,7 +88,7 @@ namespace Bradetor.Didgah.ClientTools.SocketServices
                                     }
                                 }
 
-                                while (proc.MainWindowHandle == new IntPtr(0))
+                                while (proc.MainWindowHandle == IntPtr.Zero)
                                 {
                                     Thread.Sleep(100);
                                 }

@@ -15,8 +15,7 @@ namespace Bradetor.Didgah.ClientTools.TWAINScanner
         {
             get
             {
-                string tmpFilePath = Path.Combine(_rootFilePath, this._tempFileID.ToString() + ".bmp");
-                return tmpFilePath;
+                return Path.Combine(_rootFilePath, this._tempFileID.ToString() + ".bmp");
             }
         }
         private string _rootFilePath = Path.GetTempPath();
@@ -34,9 +33,7 @@ namespace Bradetor.Didgah.ClientTools.TWAINScanner
             {
                 // The bitmap keeps its own copy of the file in a stream that stays open, as GDI+
                 // needs, and the file is not held. Callers must dispose the returned bitmap.
-                Bitmap bmp = new Bitmap(new MemoryStream(File.ReadAllBytes(_tempFilePath)));
-
-                return bmp;
+                return new Bitmap(new MemoryStream(File.ReadAllBytes(_tempFilePath)));
             }
         }
 
